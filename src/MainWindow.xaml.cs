@@ -358,6 +358,7 @@ namespace Import2015TP_WPF
                 GetDepencyPath();
 
                 // doc edit enter
+                ChangeBlockToolSourceIdValue();
                 ChangeStockToolRefNode();
                 ReplaceEvnoTecPaletteSetNode();
                 ChangeShapeNode();
