@@ -389,9 +389,10 @@ namespace Import2015TP_WPF
         private void OnTextBoxt2015Changed(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             Path_2015 = this.textBlock_2015.Text;
-            // The output name is derived only once the text exceeds three characters; shorter text
-            // keeps the previous output path.
-            if (Path_2015.Length > 3)
+            // The output name is derived only once the text exceeds three characters and holds no
+            // character that a path forbids, such as the quotes of a pasted "Copy as path", on which
+            // the Path methods below throw; other text keeps the previous output path.
+            if (Path_2015.Length > 3 && Path_2015.IndexOfAny(System.IO.Path.GetInvalidPathChars()) < 0)
             {
                 string fileName = System.IO.Path.GetFileNameWithoutExtension(Path_2015);
                 string dir = System.IO.Path.GetDirectoryName(Path_2015);
