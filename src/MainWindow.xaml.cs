@@ -28,7 +28,7 @@ namespace Import2015TP_WPF
         private XmlDocument xDoc = new XmlDocument { XmlResolver = null };
 
         // get image/mage dependPath
-        private void GetDepencyPath()
+        private void GetDependencyPath()
         {
             // Throws if the export has no DependentFilesPath element; the OK handler reports it.
             // This replaces the folder set by Browse, e.g. C:\a\b.xtp with "Img" gives C:\a\Img.
@@ -355,7 +355,7 @@ namespace Import2015TP_WPF
                 // the file on disk afresh.
                 xDoc.Load(Path_2015);
 
-                GetDepencyPath();
+                GetDependencyPath();
 
                 // doc edit enter
                 ChangeBlockToolSourceIdValue();
