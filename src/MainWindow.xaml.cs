@@ -135,7 +135,7 @@ namespace Import2015TP_WPF
                 // Values are copied by position, so the old element must carry at least seven
                 // attributes in this order; fewer throws and the whole conversion is reported as
                 // failed.
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < newArgNodeValues.Count; i++)
                 {
                     newEle.SetAttribute(newArgNodeValues[i], lst[i]);
                 }
