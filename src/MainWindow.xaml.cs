@@ -125,7 +125,7 @@ namespace Import2015TP_WPF
                 var count = attrs.Count;
                 for (int j = 0; j < count; ++j)
                 {
-                    System.Xml.XmlNode n = attrs.Item(j);
+                    XmlNode n = attrs.Item(j);
                     lst.Add(n.Value);
                     Console.Write(n.Value);
                 }
@@ -143,7 +143,7 @@ namespace Import2015TP_WPF
                 // RolloverOpacity has no old counterpart and gets a fixed value. The old element
                 // must be a direct child of the first PaletteSetUI, or ReplaceChild throws.
                 newEle.SetAttribute("RolloverOpacity", "100");
-                (xDoc.SelectSingleNode("//PaletteSetUI") as XmlElement).ReplaceChild(newEle, oldEle);
+                xDoc.SelectSingleNode("//PaletteSetUI").ReplaceChild(newEle, oldEle);
             }
         }
 
