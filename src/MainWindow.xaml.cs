@@ -367,8 +367,7 @@ namespace Import2015TP_WPF
                 ChangeANode2ZNode();
 
                 // Saves to the second box's current text, so a hand-edited output name is used.
-                var newPath = this.textBlock_2018.Text;
-                xDoc.Save(newPath);
+                xDoc.Save(this.textBlock_2018.Text);
                 MessageBox.Show("Convert TP to 2018/2019 format succeed!", "Info");
                 
             }
@@ -397,7 +396,6 @@ namespace Import2015TP_WPF
                 string fileName = System.IO.Path.GetFileNameWithoutExtension(Path_2015);
                 string dir = System.IO.Path.GetDirectoryName(Path_2015);
                 Path_2018 = this.textBlock_2018.Text = dir + @"\" + fileName + @"_ZWCAD2018-2019F.xml";
-                this.textBlock_2018.Text = Path_2018;
             }
         }
         // read preference options, prehaps {last input directory}.
