@@ -130,14 +130,14 @@ namespace Import2015TP_WPF
                     Console.Write(n.Value);
                 }
 
-                var newArgNodeValues = new List<string>() { "ActivePaletteIndex", "TitleBarLocation", "AutoRollup", "Name", "Style", "Opacity",  "Visible" };
+                var newAttrNames = new List<string>() { "ActivePaletteIndex", "TitleBarLocation", "AutoRollup", "Name", "Style", "Opacity",  "Visible" };
                 XmlElement newEle = xDoc.CreateElement("CZdUiPaletteSet");
                 // Values are copied by position, so the old element must carry at least seven
                 // attributes in this order; fewer throws and the whole conversion is reported as
                 // failed.
-                for (int i = 0; i < newArgNodeValues.Count; i++)
+                for (int i = 0; i < newAttrNames.Count; i++)
                 {
-                    newEle.SetAttribute(newArgNodeValues[i], lst[i]);
+                    newEle.SetAttribute(newAttrNames[i], lst[i]);
                 }
                 
                 // RolloverOpacity has no old counterpart and gets a fixed value. The old element
